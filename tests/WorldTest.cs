@@ -1,0 +1,60 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Care_Packages.Example;
+using Photon.Pun;
+using UnityEngine;
+using Xunit;
+
+// The tests share the stand-in world, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Care_Packages.Tests
+{
+    /// <summary>An empty world, room and config folder for each test, built as the start builds them.</summary>
+    public abstract class WorldTest : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "care-packages-tests", Guid.NewGuid().ToString("N"));
+
+        protected WorldTest()
+        {
+            Engine.Reset();
+            PhotonServer.Reset();
+            Paths.ConfigPath = Path.Combine(_root, "config");
+        }
+
+        protected string ConfigFile => Path.Combine(Paths.ConfigPath, CarePackagesPlugin.PluginGuid + ".cfg");
+
+        protected string Log => File.Exists(Path.Combine(_root, "LogOutput.log")) ? File.ReadAllText(Path.Combine(_root, "LogOutput.log")) : "";
+
+        /// <summary>The plugin loaded, the level built, and the room created with this player as master.</summary>
+        protected CarePackagesPlugin Start(bool cinematic = false, int crates = 1, bool logging = true)
+        {
+            CarePackagesPlugin plugin = Host.LoadPlugin();
+            plugin.CinematicDropConfig.Value = cinematic;
+            plugin.LuggageAmountMinConfig.Value = crates;
+            plugin.LuggageAmountMaxConfig.Value = crates;
+            plugin.SpawnDelayConfig.Value = 3f;
+            plugin.LoggingConfig.Value = logging;
+            Engine.LoadScene("Level", Host.BuildScene);
+            PhotonServer.CreateRoom();
+            return plugin;
+        }
+
+        protected static Luggage[] Crates() =>
+            UnityEngine.Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None).Where(l => l.name.StartsWith("CarePackage_")).ToArray();
+
+        protected static GameObject Find(string name) =>
+            UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.gameObject;
+
+        protected static float FlatDistance(Vector3 a, Vector3 b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.z - b.z) * (a.z - b.z));
+
+        public void Dispose()
+        {
+            Engine.Reset();
+            PhotonServer.Reset();
+            Directory.Delete(_root, true);
+        }
+    }
+}
