@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using Care_Packages.Example;
 using Photon.Pun;
@@ -17,10 +18,21 @@ namespace Care_Packages.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "care-packages-tests", Guid.NewGuid().ToString("N"));
 
-        protected WorldTest()
+        protected WorldTest() => NewWorld();
+
+        /// <summary>As a new process: an empty world and room, and the plugin's statics cleared.</summary>
+        protected void NewWorld()
         {
             Engine.Reset();
             PhotonServer.Reset();
+            foreach (Type type in new[] { typeof(CarePackagesPlugin), typeof(HostNet), typeof(DropVisuals) })
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
+                {
+                    if (!field.IsInitOnly && !field.IsLiteral)
+                        field.SetValue(null, field.FieldType.IsValueType ? Activator.CreateInstance(field.FieldType) : null);
+                }
+            }
             Paths.ConfigPath = Path.Combine(_root, "config");
         }
 
@@ -42,6 +54,17 @@ namespace Care_Packages.Tests
             return plugin;
         }
 
+        protected static Action_Flare LitFlare(Vector3 position)
+        {
+            Action_Flare flare = Host.PutFlare(position);
+            flare.RunAction();
+            return flare;
+        }
+
+        protected static object[] Content(SentEvent sent) => (object[])sent.Content;
+
+        protected static float Number(object[] content, int index) => Convert.ToSingle(content[index]);
+
         protected static Luggage[] Crates() =>
             UnityEngine.Object.FindObjectsByType<Luggage>(FindObjectsSortMode.None).Where(l => l.name.StartsWith("CarePackage_")).ToArray();
 
@@ -54,7 +77,8 @@ namespace Care_Packages.Tests
         {
             Engine.Reset();
             PhotonServer.Reset();
-            Directory.Delete(_root, true);
+            if (Directory.Exists(_root))
+                Directory.Delete(_root, true);
         }
     }
 }
