@@ -317,7 +317,8 @@ namespace Care_Packages
                 if (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient || HostModConfirmed)
                     yield break;
                 elapsed += Time.unscaledDeltaTime;
-                if (elapsed >= nextRetry)
+                // The frame that reaches the limit sends no request: the watch gives up on it.
+                if (elapsed >= nextRetry && elapsed < HostSyncTimeoutSeconds)
                 {
                     RequestHostSync();
                     nextRetry += HostSyncRetrySeconds;
