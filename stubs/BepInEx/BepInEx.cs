@@ -209,7 +209,7 @@ namespace BepInEx.Configuration
             {
                 _value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is OverflowException)
             {
             }
         }

@@ -34,8 +34,6 @@ namespace Photon.Realtime
         internal Player(int actorNumber) => ActorNumber = actorNumber;
 
         public int ActorNumber { get; }
-
-        public override string ToString() => "#" + ActorNumber;
     }
 
     public enum ReceiverGroup { Others, All, MasterClient }

@@ -49,8 +49,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => _id;
 
-        public override string ToString() => name;
-
         public static GameObject Instantiate(GameObject original) => Engine.Copy(original, null, null);
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation) =>
