@@ -41,14 +41,14 @@ namespace Care_Packages.Tests
         protected string Log => File.Exists(Path.Combine(_root, "LogOutput.log")) ? File.ReadAllText(Path.Combine(_root, "LogOutput.log")) : "";
 
         /// <summary>The plugin loaded, the level built, and the room created with this player as master.</summary>
-        protected CarePackagesPlugin Start(bool cinematic = false, int crates = 1, bool logging = true)
+        protected CarePackagesPlugin Start(bool cinematic = false, int crates = 1)
         {
             CarePackagesPlugin plugin = Host.LoadPlugin();
             plugin.CinematicDropConfig.Value = cinematic;
             plugin.LuggageAmountMinConfig.Value = crates;
             plugin.LuggageAmountMaxConfig.Value = crates;
             plugin.SpawnDelayConfig.Value = 3f;
-            plugin.LoggingConfig.Value = logging;
+            plugin.LoggingConfig.Value = true;
             Engine.LoadScene("Level", Host.BuildScene);
             PhotonServer.CreateRoom();
             return plugin;
