@@ -87,8 +87,8 @@ namespace Care_Packages.Tests
             CarePackagesPlugin plugin = Host.LoadPlugin();
             plugin.LuggageAmountMinConfig.Value = plugin.LuggageAmountMaxConfig.Value = 2;
             plugin.LoggingConfig.Value = true;
-            plugin.Config.Bind("Luggage", "LuggageClown", false, "").Value = missing == "no prefab for the falling visual";
-            plugin.Config.Bind("Luggage", "LuggageEpic", true, "").Value = missing != "no prefab for the falling visual";
+            SetType(plugin, "LuggageClown", missing == "no prefab for the falling visual");
+            SetType(plugin, "LuggageEpic", missing != "no prefab for the falling visual");
             Engine.LoadScene("Level", () =>
             {
                 Host.BuildScene();

@@ -183,12 +183,6 @@ namespace Care_Packages.Tests
                 Assert.Contains("Luggage spawn failed. Prefab 'LuggageClown' was not in the Photon item pool.", Log);
         }
 
-        private static void SetType(CarePackagesPlugin plugin, string prefab, bool enabled, float chance)
-        {
-            plugin.Config.Bind("Luggage", prefab, false, "").Value = enabled;
-            plugin.Config.Bind("Luggage", prefab + "Chance", 1f, "").Value = chance;
-        }
-
         private static void LevelLuggage(float distance, SpawnPool pool)
         {
             var go = new GameObject("Luggage");

@@ -54,6 +54,13 @@ namespace Care_Packages.Tests
             return plugin;
         }
 
+        /// <summary>A crate type's Luggage entries, as a user edits them.</summary>
+        protected static void SetType(CarePackagesPlugin plugin, string prefab, bool enabled, float chance = 1f)
+        {
+            plugin.Config.Bind("Luggage", prefab, false, "").Value = enabled;
+            plugin.Config.Bind("Luggage", prefab + "Chance", 1f, "").Value = chance;
+        }
+
         protected static Action_Flare LitFlare(Vector3 position)
         {
             Action_Flare flare = Host.PutFlare(position);

@@ -58,11 +58,7 @@ namespace UnityEngine
         /// <summary>Empties the world, kept objects and assets included, and sets the clock to 0.</summary>
         public static void Reset()
         {
-            foreach (GameObject go in Objects.ToArray())
-            {
-                if (go.transform.parent is null)
-                    DestroyNow(go);
-            }
+            DestroyRoots(true);
             Objects.Clear();
             Coroutines.Clear();
             PendingDestroy.Clear();
@@ -75,14 +71,19 @@ namespace UnityEngine
         /// <summary>Unloads the scene's objects but the kept ones, lets build fill the new scene, then raises sceneLoaded.</summary>
         public static void LoadScene(string name, Action build)
         {
-            foreach (GameObject go in Objects.ToArray())
-            {
-                if (go.transform.parent is null && !go._kept)
-                    DestroyNow(go);
-            }
+            DestroyRoots(false);
             SceneName = name;
             build?.Invoke();
             SceneManager.RaiseLoaded(new Scene(name));
+        }
+
+        private static void DestroyRoots(bool keptToo)
+        {
+            foreach (GameObject go in Objects.ToArray())
+            {
+                if (go.transform.parent is null && (keptToo || !go._kept))
+                    DestroyNow(go);
+            }
         }
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
