@@ -115,9 +115,16 @@ internal sealed class DropVisuals : MonoBehaviour
 
     internal void PlayHeli(Vector3 over, float headingY, float arriveSeconds, float exitSeconds, float travelDistance, float flyHeight, double photonStart)
     {
-        // Only one flyby runs at a time. Starting a new one stops the previous routine.
+        // Only one flyby runs at a time. Starting a new one stops the previous routine, which
+        // then never reaches its own cleanup, so its clone and audio go here.
         if (_heliRoutine != null)
+        {
             StopCoroutine(_heliRoutine);
+            if (_liveHeli != null)
+                Destroy(_liveHeli);
+            _liveHeli = null;
+            _heliAudio = null;
+        }
         _heliRoutine = StartCoroutine(RunHeli(over, headingY, arriveSeconds, exitSeconds, travelDistance, flyHeight, photonStart));
     }
 
@@ -702,8 +709,12 @@ internal sealed class DropVisuals : MonoBehaviour
             if (candidate == null)
                 continue;
             string name = candidate.name;
-            // Skips CP_ objects so the scan never picks our own clones or the cached template.
-            if (name.StartsWith("CP_", StringComparison.Ordinal))
+            // Skips CP_ objects and their parts, which keep the original part names, so the scan
+            // never picks our own clones or the cached template.
+            bool ours = false;
+            for (Transform current = candidate; current != null && !ours; current = current.parent)
+                ours = current.name.StartsWith("CP_", StringComparison.Ordinal);
+            if (ours)
                 continue;
             if (name.IndexOf("Helicopter", StringComparison.OrdinalIgnoreCase) < 0 && name.IndexOf("Heli", StringComparison.OrdinalIgnoreCase) < 0)
                 continue;

@@ -92,6 +92,9 @@ namespace Care_Packages.Tests
             Engine.LoadScene("Level", () =>
             {
                 Host.BuildScene();
+                // A part whose name the helicopter scan matches; its copy in the template must
+                // not become the source.
+                Find("Body").name = "HeliBody";
                 if (missing == "no helicopter at all")
                     Object.DestroyImmediate(Find("Helicopter"));
             });
@@ -103,7 +106,7 @@ namespace Care_Packages.Tests
             LitFlare(new Vector3(5f, 0f, 5f));
 
             Engine.Run(0.1f);
-            Assert.Equal(missing != "no helicopter at all", Find("CP_DropHeli") != null);
+            Assert.Equal(missing == "no helicopter at all" ? 0 : 3, Find("CP_DropHeli")?.GetComponentsInChildren<MeshRenderer>().Length ?? 0);
             Engine.Run(20.5f);
             GameObject falling = Find(missing == "no prefab for the falling visual" ? "CP_CareParcel" : "CP_FallingLuggage");
             Assert.Equal(missing != "no character parachute", falling.GetComponentsInChildren<Transform>().Any(t => t.name == "CP_Parachute"));
@@ -117,6 +120,19 @@ namespace Care_Packages.Tests
             Engine.Run(5f);
             Assert.All(Crates(), c => Assert.StartsWith("CarePackage_LuggageEpic", c.name));
             Assert.Equal(2, Crates().Length);
+        }
+
+        [Fact]
+        public void ASecondFlareTakesTheFirstHelicopterAway()
+        {
+            Start(cinematic: true);
+            LitFlare(new Vector3(10f, 0f, 20f));
+            Engine.Run(1f);
+            LitFlare(new Vector3(-40f, 0f, 0f));
+            Engine.Run(1f);
+            Assert.Single(Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "CP_DropHeli");
+            Engine.Run(41f);
+            Assert.Null(Find("CP_DropHeli"));
         }
 
         [Theory]
