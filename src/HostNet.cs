@@ -209,12 +209,12 @@ namespace Care_Packages
             else if (sub == SubCrate && arr.Length >= 12)
             {
                 OnHostSyncReceived();
-                string df = arr[11] as string;
+                string prefabName = arr[11] as string;
                 DropVisuals.Instance?.PlayCrate(
                     new Vector3(ToFloat(arr[2]), ToFloat(arr[3]), ToFloat(arr[4])),
                     new Vector3(ToFloat(arr[5]), ToFloat(arr[6]), ToFloat(arr[7])),
                     ToFloat(arr[8]), ToFloat(arr[9]), ToDouble(arr[10]),
-                    df);
+                    prefabName);
             }
         }
 
