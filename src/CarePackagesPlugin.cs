@@ -347,7 +347,6 @@ namespace Care_Packages
 
                 if (Time.time - start >= spawnAt) break;
                 yield return new WaitForSeconds(0.5f);
-                live = null;
             }
 
             // The host is checked again because the master client may have changed during the
