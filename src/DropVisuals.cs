@@ -181,7 +181,7 @@ internal sealed class DropVisuals : MonoBehaviour
         _liveHeli = heli;
         _feelLog.Clear();
         PlayHeliAudio(heli);
-        CarePackagesPlugin.Verbose("[CarePackages] Helicopter flyby start=" + from.ToString() + " over=" + cruise.ToString() + " end=" + exitPoint.ToString());
+        CarePackagesPlugin.Verbose("[CarePackages] Helicopter flyby start=" + from + " over=" + cruise + " end=" + exitPoint);
 
         float yaw = headingY;
         float pitch = 0f;
@@ -605,7 +605,7 @@ internal sealed class DropVisuals : MonoBehaviour
         {
             _ropeLocalOffset = heli.InverseTransformPoint(ropeSpawn.position);
             _ropeOffsetReady = true;
-            CarePackagesPlugin.Verbose("[CarePackages] Crate drop uses PeakSequence rope spawn (no rope spawned). localOffset=" + _ropeLocalOffset.ToString());
+            CarePackagesPlugin.Verbose("[CarePackages] Crate drop uses PeakSequence rope spawn (no rope spawned). localOffset=" + _ropeLocalOffset);
             return;
         }
 
@@ -624,7 +624,7 @@ internal sealed class DropVisuals : MonoBehaviour
                 // helicopter's local space.
                 _ropeLocalOffset = heli.InverseTransformPoint(new Vector3(bounds.center.x, bounds.min.y, bounds.center.z));
                 _ropeOffsetReady = true;
-                CarePackagesPlugin.Verbose("[CarePackages] No ropeSpawnPoint; using heli underside " + _ropeLocalOffset.ToString());
+                CarePackagesPlugin.Verbose("[CarePackages] No ropeSpawnPoint; using heli underside " + _ropeLocalOffset);
                 return;
             }
         }
