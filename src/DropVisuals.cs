@@ -971,7 +971,6 @@ internal sealed class DropVisuals : MonoBehaviour
     private static bool IsIgnoredHeliName(string name)
     {
         return name.IndexOf("Fogwall", StringComparison.OrdinalIgnoreCase) >= 0
-            || name.IndexOf("FogWall", StringComparison.OrdinalIgnoreCase) >= 0
             || name.IndexOf("FogOrigin", StringComparison.OrdinalIgnoreCase) >= 0
             || name.IndexOf("FogSphere", StringComparison.OrdinalIgnoreCase) >= 0
             || name.IndexOf("EdgeWall", StringComparison.OrdinalIgnoreCase) >= 0
