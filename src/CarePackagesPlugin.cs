@@ -639,11 +639,11 @@ namespace Care_Packages
 
         private Vector3 FindGroundBelow(Vector3 origin, Vector3 flareFallback)
         {
-            // ~4 masks out only layer 2, Unity's Ignore Raycast layer. RaycastAll returns hits
-            // unordered, so they are sorted nearest-first and the first collider DropVisuals
-            // accepts is used.
+            // ProbeLayerMask masks out only layer 2, Unity's Ignore Raycast layer. RaycastAll
+            // returns hits unordered, so they are sorted nearest-first and the first collider
+            // DropVisuals accepts is used.
             RaycastHit[] hits = Physics.RaycastAll(origin, Vector3.down, 400f,
-                ~4, QueryTriggerInteraction.Ignore);
+                DropVisuals.ProbeLayerMask, QueryTriggerInteraction.Ignore);
 
             if (hits != null && hits.Length > 0)
             {
@@ -667,7 +667,7 @@ namespace Care_Packages
             // to 5 m below.
             Vector3 origin = flarePosition + Vector3.up * 3f;
             RaycastHit[] hits = Physics.RaycastAll(origin, Vector3.down, 8f,
-                ~4, QueryTriggerInteraction.Ignore);
+                DropVisuals.ProbeLayerMask, QueryTriggerInteraction.Ignore);
             if (hits != null && hits.Length > 0)
             {
                 Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));

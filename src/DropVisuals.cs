@@ -37,7 +37,7 @@ internal sealed class DropVisuals : MonoBehaviour
     private static readonly Collider[] OverlapHits = new Collider[24];
     private static Vector3 _ropeLocalOffset = new Vector3(0f, -3f, 0f);
 
-    private const int ProbeLayerMask = ~(1 << 2);
+    internal const int ProbeLayerMask = ~(1 << 2);
 
     /// <summary>
     /// Adds at most one component per host object.
